@@ -1,0 +1,1 @@
+// Stand-in for the Wii player package's main.cpp

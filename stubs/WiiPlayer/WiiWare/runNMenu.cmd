@@ -1,0 +1,1 @@
+rem Stand-in for the Wii player package's runNMenu.cmd

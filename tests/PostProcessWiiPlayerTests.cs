@@ -1,0 +1,133 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using UnityEditor;
+using UnityEditorInternal;
+using Xunit;
+
+// The editor settings are statics: one test at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class PostProcessWiiPlayerTests : IDisposable
+{
+	static readonly string playerPackage = Path.Combine(AppContext.BaseDirectory, "WiiPlayer");
+	readonly string project = Directory.CreateTempSubdirectory().FullName;
+	readonly string install;
+	readonly StringWriter errors = new StringWriter();
+
+	public PostProcessWiiPlayerTests()
+	{
+		install = project + "/Install";
+		Directory.SetCurrentDirectory(project);
+		Console.SetError(errors);
+		Environment.SetEnvironmentVariable("REVOLUTION_SDK_ROOT", Path.GetFullPath(AppContext.BaseDirectory + "../../../../stubs/RevolutionSDK"));
+		EditorUserBuildSettings.wiiBuildSubtarget = WiiBuildSubtarget.DVD;
+		EditorUserBuildSettings.wiiBuildDebugLevel = WiiBuildDebugLevel.None;
+		PlayerSettings.Wii.region = WiiRegion.Europe;
+		PlayerSettings.Wii.supportsNunchuk = true;
+		PlayerSettings.Wii.supportsMotionPlus = true;
+		PlayerSettings.Wii.screenCrashDumps = true;
+		PlayerSettings.Wii.controllerCount = 2;
+	}
+
+	public void Dispose()
+	{
+		Directory.Delete(project, true);
+	}
+
+	// Lays out the staging area as the editor's build leaves it, then post-processes it into the install folder
+	void Build(BuildOptions options = BuildOptions.None)
+	{
+		string stagingArea = project + "/Temp/StagingArea";
+		FileUtil.DeleteFileOrDirectory(stagingArea);
+		Directory.CreateDirectory(stagingArea + "/Data/Resources");
+		File.WriteAllText(stagingArea + "/Data/mainData", "main data");
+		File.WriteAllText(stagingArea + "/Data/output-log.txt", "log");
+		PostProcessWiiPlayer.PostProcess(BuildTarget.Wii, options, install, stagingArea + "/Data", stagingArea, "MyGame", playerPackage);
+	}
+
+	void AssertFiles(params string[] paths)
+	{
+		Assert.All(paths, path => Assert.True(File.Exists(install + "/" + path), path));
+	}
+
+	// MiniMapBuilder runs beside the build: wait for what it writes
+	string ReadWhenWritten(string path)
+	{
+		for (int i = 0; i < 100 && !File.Exists(install + "/" + path); ++i) Thread.Sleep(100);
+		return File.ReadAllText(install + "/" + path);
+	}
+
+	// The player with the product name, build tag and player data (Europe, nunchuk, motion plus, crash dumps, 2 controllers) in place of the markers
+	void AssertPlayer(string source, string built, string variant)
+	{
+		string text = File.ReadAllText(playerPackage + "/" + source);
+		byte[] data = File.ReadAllBytes(install + "/" + built);
+		Assert.Equal("MyGame\0", Encoding.ASCII.GetString(data, text.IndexOf("YOUR_PRODUCT_NAME_HERE"), 7));
+		string buildTag = string.Format("UnityWii-{0} r{1}\0", variant, InternalEditorUtility.GetUnityRevision());
+		Assert.Equal(buildTag, Encoding.ASCII.GetString(data, text.IndexOf("WII_PLAYER_BUILD_TAG_HERE678901"), buildTag.Length));
+		int location = text.IndexOf("WII_PLAYER_DATA12345");
+		Assert.Equal(new byte[] { 2, 0, 0, 0, 0x04, 0xD2, 0x49, 2, 0, 0 }, data.Skip(location).Take(10));
+	}
+
+	string[] FileNames(string folder, string pattern)
+	{
+		return Directory.GetFiles(install + "/" + folder, pattern).Select(Path.GetFileName).OrderBy(name => name).ToArray();
+	}
+
+	[Fact]
+	public void DvdBuildLaysOutTheMasterPlayerAndData()
+	{
+		Build();
+		AssertPlayer("unity-disk/unity-disk.master.elf", "Package/WiiPlayer/UnityWii.elf", "master");
+		Assert.Equal(File.ReadAllText(playerPackage + "/unity-disk/unity-disk.master.map"), ReadWhenWritten("Package/UnityWii.minimap"));
+		AssertFiles("Package/UnityWii.map", "Package/Data/mainData", "Package/Data/HomeButton2/placeholder.txt", "Package/Data/Resources/unity default resources", "run.cmd", "stop.cmd");
+		Assert.Equal(new[] { "strap_eu.tpl" }, FileNames("Package/Data/Strap", "*"));
+		Assert.False(Directory.Exists(install + "/CWAutomation"));
+		string ddf = File.ReadAllText(install + "/UnityWii.ddf");
+		Assert.Contains("=\"Data/mainData\"", ddf);
+		Assert.Contains("=\"Data/Strap/strap_eu.tpl\"", ddf);
+		Assert.Contains("=\"Data/Resources/unity default resources\"", ddf);
+		Assert.DoesNotContain("-log.txt", ddf);
+	}
+
+	[Fact]
+	public void DvdDevelopmentBuildNeedsADebugLevel()
+	{
+		EditorUserBuildSettings.wiiBuildDebugLevel = WiiBuildDebugLevel.Debug;
+		Build(BuildOptions.Development);
+		AssertPlayer("unity-disk/unity-disk.debug.elf", "Package/WiiPlayer/UnityWii.elf", "debug");
+		AssertFiles("CWAutomation/CWAutomation.exe", "CWAutomation/hio2.dll", "CWAutomation/Hio2Wrapper.dll");
+		ReadWhenWritten("Package/UnityWii.minimap");
+
+		Directory.Delete(install, true);
+		Build();
+		Assert.Contains("BuildOptions are inconsistent", errors.ToString());
+		Assert.False(Directory.Exists(install));
+	}
+
+	[Fact]
+	public void StreamingAssetsEndUpInPackageData()
+	{
+		Directory.CreateDirectory("Assets/StreamingAssets/movies");
+		File.WriteAllText("Assets/StreamingAssets/movies/intro.txt", "intro");
+		Build();
+		Assert.Equal("intro", File.ReadAllText(install + "/Package/Data/StreamingAssets/movies/intro.txt"));
+		ReadWhenWritten("Package/UnityWii.minimap");
+	}
+
+	[Fact]
+	public void CopyAndModifyUnityFileRefusesAPlayerWithoutAMarker()
+	{
+		string player = File.ReadAllText(playerPackage + "/unity-disk/unity-disk.master.elf");
+		foreach (string marker in new[] { "YOUR_PRODUCT_NAME_HERE", "WII_PLAYER_BUILD_TAG_HERE678901", "WII_PLAYER_DATA12345" })
+		{
+			File.WriteAllText("player.elf", player.Replace(marker, "MISSING"));
+			Assert.False(PostProcessWiiPlayer.CopyAndModifyUnityFile("player.elf", "built.elf", "MyGame", "master"));
+			Assert.Contains(string.Format("Failed to find '{0}'", marker), errors.ToString());
+		}
+		Assert.False(File.Exists("built.elf"));
+	}
+}

@@ -130,4 +130,31 @@ public class PostProcessWiiPlayerTests : IDisposable
 		}
 		Assert.False(File.Exists("built.elf"));
 	}
+
+	[Fact]
+	public void WiiWareBuildLaysOutThePackageWithTheRegionsManualPages()
+	{
+		EditorUserBuildSettings.wiiBuildSubtarget = WiiBuildSubtarget.WiiWare;
+		PlayerSettings.Wii.gameCode = "RUNE";
+		PlayerSettings.Wii.companyCode = "01";
+		PlayerSettings.Wii.gameVersion = "2";
+		Build();
+		AssertPlayer("unity-wiiware/unity-wiiware.master.elf", "Package/WiiWarePlayer/UnityWii.elf", "master");
+		Assert.Equal(File.ReadAllText(playerPackage + "/unity-wiiware/unity-wiiware.master.map"), ReadWhenWritten("Package/Data/UnityWii.minimap"));
+		AssertFiles("Package/UnityWii.map", "runNMenu.cmd", "runWad.cmd", "stop.cmd", "WadBuilderCS.exe", "Package/Viewer/placeholder.txt",
+					"Package/Shared/StrapImage.arc", "Package/Shared/placeholder.txt", "Package/Data/mainData", "Package/Data/Resources/unity default resources",
+					"Package/Data/hbm/network.csv", "Package/Data/hbm/home.csv", "Package/Data/hbm/HomeButtonSe.arc");
+		string wadSettings = File.ReadAllText(install + "/wadSettings.xml");
+		Assert.Contains("<GameCode>\"RUNE\"</GameCode>", wadSettings);
+		Assert.Contains("<CompanyCode>\"01\"</CompanyCode>", wadSettings);
+		Assert.Contains("<Version>\"2\"</Version>", wadSettings);
+		Assert.Contains(@"<ElfName>Package\WiiWarePlayer\UnityWii.elf</ElfName>", wadSettings);
+		string[] europe = { "manualPageEng.tpl", "manualPageFra.tpl", "manualPageGer.tpl", "manualPageIta.tpl", "manualPageNed.tpl", "manualPageSpa.tpl" };
+		Assert.Equal(europe, FileNames("Package/Data/hbm", "manualPage*"));
+
+		PlayerSettings.Wii.region = WiiRegion.Japan;
+		Build();
+		Assert.Equal(new[] { "manualPageJpn.tpl" }, FileNames("Package/Data/hbm", "manualPage*"));
+		ReadWhenWritten("Package/Data/UnityWii.minimap");
+	}
 }

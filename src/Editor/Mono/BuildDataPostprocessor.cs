@@ -535,7 +535,7 @@ class PostProcessWiiPlayer
 
 			// Move the newly built Data folder into the package
 			FileUtil.MoveFileOrDirectory(stagingArea + "/Viewer", installPath + "/Package/Viewer");
-			FileUtil.MoveFileOrDirectory(stagingArea + "/Shared", installPath + "/Package/Shared");
+			FileUtil.MoveFileOrDirectory(stagingArea + "/shared", installPath + "/Package/Shared");
 			FileUtil.MoveFileOrDirectory(stagingArea + "/Data", installPath + "/Package/Data");
 			
 			if (IsLibraryBuild())

@@ -77,6 +77,16 @@ public class PostProcessWiiPlayerTests : IDisposable
 		return Directory.GetFiles(install + "/" + folder, pattern).Select(Path.GetFileName).OrderBy(name => name).ToArray();
 	}
 
+	void AssertLibraries(string playerSubDir, string moduleName, string rvlaux)
+	{
+		foreach (string variant in new[] { "release", "master" })
+		{
+			AssertPlayer(playerSubDir + "/" + playerSubDir + "." + variant + ".a", "Source/Libs/" + moduleName + "." + variant + ".a", variant);
+			AssertFiles("Source/Libs/ProphecySDK." + variant + ".a", "Source/Libs/" + rvlaux + "." + variant + ".a");
+		}
+		AssertFiles("Source/Libs/placeholder.txt", "Source/main.cpp", "Source/Unity.cpp", "Source/Unity.h", "MiniMapBuilder.exe", "Package/Data/mainData");
+	}
+
 	[Fact]
 	public void DvdBuildLaysOutTheMasterPlayerAndData()
 	{
@@ -156,5 +166,52 @@ public class PostProcessWiiPlayerTests : IDisposable
 		Build();
 		Assert.Equal(new[] { "manualPageJpn.tpl" }, FileNames("Package/Data/hbm", "manualPage*"));
 		ReadWhenWritten("Package/Data/UnityWii.minimap");
+	}
+
+	[Fact]
+	public void DvdLibraryBuildLaysOutTheSourceAndKeepsEditedSources()
+	{
+		EditorUserBuildSettings.wiiBuildSubtarget = WiiBuildSubtarget.DVDLibrary;
+		Build();
+		AssertLibraries("unity-disk-lib", "UnityWii", "rvlaux-wii");
+		AssertFiles("UnityWiiDVD.mcp", "PostLinker.bat", "run.cmd", "stop.cmd", "UnityWii.ddf");
+
+		File.WriteAllText(install + "/Source/main.cpp", "edited");
+		Build();
+		Assert.Equal("edited", File.ReadAllText(install + "/Source/main.cpp"));
+	}
+
+	[Fact]
+	public void WiiWareLibraryBuildLaysOutTheSourceAndWadSettings()
+	{
+		EditorUserBuildSettings.wiiBuildSubtarget = WiiBuildSubtarget.WiiWareLibrary;
+		Build();
+		AssertLibraries("unity-wiiware-lib", "UnityWiiWare", "rvlaux-wiiware");
+		AssertFiles("UnityWiiWare.mcp", "SetupEnvVarsLoadProject.cmd", "Package/Viewer/placeholder.txt", "Package/Shared/StrapImage.arc", "Package/Data/hbm/home.csv");
+		Assert.Contains(@"<ElfName>Package\WiiWarePlayer\Unity.elf</ElfName>", File.ReadAllText(install + "/wadSettings.xml"));
+		Assert.EndsWith("WadBuilderCS.exe" + Environment.NewLine, File.ReadAllText(install + "/PostLinker.bat"));
+	}
+
+	[Fact]
+	public void LibraryBuildRefusesAMissingOrMismatchedSdk()
+	{
+		EditorUserBuildSettings.wiiBuildSubtarget = WiiBuildSubtarget.DVDLibrary;
+		Environment.SetEnvironmentVariable("REVOLUTION_SDK_ROOT", null);
+		Build();
+		Assert.Contains("REVOLUTION_SDK_ROOT is not set", errors.ToString());
+
+		string sdkDefinition = "RVL_SDK - OS \trelease build:";
+		Directory.CreateDirectory("sdk/RVL/lib");
+		File.WriteAllText("sdk/RVL/lib/os.a", sdkDefinition + "Jan  1 2009 00:00:00\n");
+		Environment.SetEnvironmentVariable("REVOLUTION_SDK_ROOT", project + "/sdk");
+		Build();
+		Assert.Contains("Your RVL_SDK version is incorrect", errors.ToString());
+		Assert.False(Directory.Exists(install));
+
+		Assert.Equal(string.Empty, PostProcessWiiPlayer.GetOSVersionFromFile("missing.a", sdkDefinition));
+		Assert.Contains("missing.a", errors.ToString());
+		File.WriteAllText("spaces.a", sdkDefinition + "2009-01-01 00:00:00 x\n");
+		Assert.Equal(string.Empty, PostProcessWiiPlayer.GetOSVersionFromFile("spaces.a", sdkDefinition));
+		Assert.Contains("Error while parsing OS version", errors.ToString());
 	}
 }

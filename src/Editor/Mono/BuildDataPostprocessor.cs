@@ -118,7 +118,7 @@ class PostProcessWiiPlayer
 			return false;
 		}
 		sdkRootPath = sdkRootPath.TrimEnd('\\');
-		string osaPath = sdkRootPath + @"\RVL\lib\os.a";
+		string osaPath = sdkRootPath + @"/RVL/lib/os.a";
 		string sdkVersion = GetOSVersionFromFile(osaPath, "RVL_SDK - OS \trelease build:");
 		if (sdkVersion == string.Empty)
 		{
@@ -371,8 +371,8 @@ class PostProcessWiiPlayer
 				string[] variants = new string[]{"release", "master"};
 				foreach (var variant in variants)
 				{
-					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/ProphecySDK." + variant + ".a", stagingArea + @"/Libs");
-					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/rvlaux-wii." + variant + ".a", stagingArea + @"/Libs");
+					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/ProphecySDK." + variant + ".a", stagingArea + @"/Libs/ProphecySDK." + variant + ".a");
+					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/rvlaux-wii." + variant + ".a", stagingArea + @"/Libs/rvlaux-wii." + variant + ".a");
 					if (!CopyAndModifyUnityFile(playerPackage + playerSubDir + '/' + playerSubDir + '.' + variant + moduleExtension,
 												stagingArea + @"/Libs/" + moduleName + '.' + variant + moduleExtension,
 												productName,
@@ -459,8 +459,8 @@ class PostProcessWiiPlayer
 				string[] variants = new string[]{"release", "master"};
 				foreach (var variant in variants)
 				{
-					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/ProphecySDK." + variant + ".a", stagingArea + @"/Libs");
-					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/rvlaux-wiiware." + variant + ".a", stagingArea + @"/Libs");
+					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/ProphecySDK." + variant + ".a", stagingArea + @"/Libs/ProphecySDK." + variant + ".a");
+					FileUtil.ReplaceFile(playerPackage + playerSubDir + "/rvlaux-wiiware." + variant + ".a", stagingArea + @"/Libs/rvlaux-wiiware." + variant + ".a");
 					if (!CopyAndModifyUnityFile(playerPackage + playerSubDir + '/' + playerSubDir + '.' + variant + moduleExtension,
 												stagingArea + @"/Libs/" + moduleName + '.' + variant + moduleExtension,
 												productName,

@@ -36,7 +36,6 @@ class Program
 		// The editor's build leaves the game's data, with its Resources folder, in the staging area
 		string stagingArea = "Temp/StagingArea";
 		FileUtil.DeleteFileOrDirectory(stagingArea);
-		Directory.CreateDirectory(stagingArea);
 		FileUtil.CopyFileOrDirectory(args[0], stagingArea + "/Data");
 		Directory.CreateDirectory(stagingArea + "/Data/Resources");
 

@@ -125,6 +125,7 @@ public class PostProcessWiiPlayerTests : IDisposable
 		File.WriteAllText("Assets/StreamingAssets/movies/intro.txt", "intro");
 		Build();
 		Assert.Equal("intro", File.ReadAllText(install + "/Package/Data/StreamingAssets/movies/intro.txt"));
+		Assert.Contains("=\"Data/StreamingAssets/movies/intro.txt\"", File.ReadAllText(install + "/UnityWii.ddf"));
 		ReadWhenWritten("Package/UnityWii.minimap");
 	}
 

@@ -441,9 +441,6 @@ class PostProcessWiiPlayer
 			// copy the run.cmd, stop.cmd to the installed project
 			FileUtil.ReplaceFile(stagingArea + "/run.cmd", installPath + "/run.cmd");
 			FileUtil.ReplaceFile(stagingArea + "/stop.cmd", installPath + "/stop.cmd");
-
-			File.WriteAllText(installPath + '/' + moduleName + ".ddf", GenerateDdfContent(installPath + "/Package/Data",
-																					 productName, moduleName));
 		}
 		else
 		{
@@ -586,6 +583,11 @@ class PostProcessWiiPlayer
 		if (Directory.Exists("Assets/StreamingAssets"))
 		{
 			FileUtil.CopyDirectoryRecursiveForPostprocess("Assets/StreamingAssets", installPath + "/Package/Data/StreamingAssets", true);
+		}
+		if (IsDVDBuild())
+		{
+			File.WriteAllText(installPath + '/' + moduleName + ".ddf", GenerateDdfContent(installPath + "/Package/Data",
+																					 productName, moduleName));
 		}
 	}
 

@@ -348,8 +348,8 @@ class PostProcessWiiPlayer
 		// verify SDK only when building lib, it's the only case it's linked against 
 		if (IsLibraryBuild())
 		{
-			string prefabsPath = playerPackage + "/unity-disk/unity-disk.release.elf";
-			if (!ValidateSDKVersion(prefabsPath))
+			string playerElfPath = playerPackage + "/unity-disk/unity-disk.release.elf";
+			if (!ValidateSDKVersion(playerElfPath))
 			{
 				return;
 			}

@@ -201,7 +201,7 @@ class PostProcessWiiPlayer
 				srcData[location + i] = productBytes[i];
 			}
 			srcData[location + copyLength] = 0; // always add extra null character
-			return (int)location;
+			return location;
 		}
 		else
 		{
@@ -216,7 +216,7 @@ class PostProcessWiiPlayer
 
 	static int SwapInt32(int v) 
 	{
-		return (int)((SwapInt16((short)v) & 0xffff) << 0x10) | (int)(SwapInt16((short)(v >> 0x10)) & 0xffff);
+		return ((SwapInt16((short)v) & 0xffff) << 0x10) | (SwapInt16((short)(v >> 0x10)) & 0xffff);
 	}
 
 	internal static bool CopyAndModifyUnityFile(string srcPath, string dstPath, string productName, string variantName)

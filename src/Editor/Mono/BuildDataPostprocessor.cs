@@ -381,7 +381,7 @@ class PostProcessWiiPlayer
 			}
 			else
 			{
-				string playerSubDir = "/" + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + '/' + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + ".";
+				string playerPathPrefix = "/" + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + '/' + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + ".";
 				
 				if (isDevelopmentBuild)
 				{
@@ -392,8 +392,8 @@ class PostProcessWiiPlayer
 				}
 				string[] variants = new string[]{"debug", "release", "master"};
 				string variant = variants[(int)(EditorUserBuildSettings.wiiBuildDebugLevel)];
-				FileUtil.CopyFileOrDirectory(playerPackage + playerSubDir + variant + ".map", stagingArea + "/" + moduleName + ".map");
-				if (!CopyAndModifyUnityFile(playerPackage + playerSubDir + variant + moduleExtension, 
+				FileUtil.CopyFileOrDirectory(playerPackage + playerPathPrefix + variant + ".map", stagingArea + "/" + moduleName + ".map");
+				if (!CopyAndModifyUnityFile(playerPackage + playerPathPrefix + variant + moduleExtension, 
 											stagingArea + '/' + moduleNameExt,
 											productName, 
 											variant)) return;
@@ -466,14 +466,14 @@ class PostProcessWiiPlayer
 			}
 			else
 			{
-				string playerSubDir = '/' + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + '/' + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + '.';
+				string playerPathPrefix = '/' + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + '/' + GetPlayerSubDir(EditorUserBuildSettings.wiiBuildSubtarget) + '.';
 				string[] variants = new string[]{"debug", "release", "master"};
 				string variant = variants[(int)(EditorUserBuildSettings.wiiBuildDebugLevel)];
-				if (!CopyAndModifyUnityFile(playerPackage + playerSubDir + variant + moduleExtension, 
+				if (!CopyAndModifyUnityFile(playerPackage + playerPathPrefix + variant + moduleExtension, 
 											stagingArea + "/" + moduleNameExt, 
 											productName, 
 											variant)) return;
-				FileUtil.CopyFileOrDirectory(playerPackage + playerSubDir + variant + ".map", stagingArea + "/" + moduleName + ".map");
+				FileUtil.CopyFileOrDirectory(playerPackage + playerPathPrefix + variant + ".map", stagingArea + "/" + moduleName + ".map");
 			}
 			
 			FileUtil.CopyFileOrDirectory(playerPackage + "/WiiWare/runNMenu.cmd", stagingArea + "/runNMenu.cmd");
